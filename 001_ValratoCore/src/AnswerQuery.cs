@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Valrato.Core.Context;
-using Valrato.Core.Memory;
 
 namespace Valrato.Core;
 

@@ -2,7 +2,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
-using Valrato.Core.Interviews;
 
 namespace Valrato.Core.Net;
 
@@ -99,7 +98,7 @@ public sealed partial class BackendSttChannel : ISttChannel, IAsyncDisposable
             root.GetProperty("text").GetString() ?? "",
             root.GetProperty("isFinal").GetBoolean(),
             root.GetProperty("speechFinal").GetBoolean(),
-            root.TryGetProperty("language", out var language) ? language.GetString() : null);
+            root.TryGetProperty("language", out var language) ? language.GetString() ?? "" : "");
     }
 
     public async ValueTask DisposeAsync()

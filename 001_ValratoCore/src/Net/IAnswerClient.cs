@@ -1,5 +1,3 @@
-using Valrato.Core.Interviews;
-
 namespace Valrato.Core.Net;
 
 public interface IAnswerClient

@@ -39,8 +39,8 @@ public sealed class CallSession : IAsyncDisposable
     /// <summary>
     /// Both feeds are gated for silence before they go to transcription.
     /// </summary>
-    private readonly SilenceGate _callerSilence = new(rmsThreshold: 0.005, minRun: 3, maxFilled: 12);
-    private readonly SilenceGate _meSilence = new(rmsThreshold: 0.005, minRun: 3, maxFilled: 12);
+    private readonly SilenceGate _callerSilence = new(threshold: 0.005, preRollChunks: 3, hangoverChunks: 12);
+    private readonly SilenceGate _meSilence = new(threshold: 0.005, preRollChunks: 3, hangoverChunks: 12);
     private readonly EchoGate _echo;
 
     private readonly UtteranceAssembler _callerUtterance = new();
@@ -222,7 +222,7 @@ public sealed class CallSession : IAsyncDisposable
 
             // Recorded when the text arrives, not when the speech it describes
             // happened.
-            if (step != UtteranceStep.Ignored && speaker == Speaker.Caller)
+            if (step != UtteranceStep.None && speaker == Speaker.Caller)
             {
                 _callerSpeechFinalAt = _clock.GetUtcNow();
                 // Example: last loud chunk at 10.000 s and text at 10.450 s gives 450.
@@ -514,10 +514,4 @@ public sealed class JsonlLatencyLog(string directory) : ILatencySink
             File.AppendAllText(file, line);
         }
     }
-}
-
-/// <summary>Where finished samples go.</summary>
-public interface ILatencySink
-{
-    void Write(LatencySample sample);
 }

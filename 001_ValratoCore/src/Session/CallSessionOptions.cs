@@ -1,10 +1,5 @@
 using System.Threading.Channels;
-using Valrato.Core.Answer;
 using Valrato.Core.Audio;
-using Valrato.Core.Context;
-using Valrato.Core.Memory;
-using Valrato.Core.Persistence;
-using Valrato.Core.Stt;
 
 namespace Valrato.Core.Session;
 
