@@ -35,7 +35,7 @@ public partial class MainPanel : Window
         // edge.
         Left = work.Right - Width - EdgeGap;
         // The window handle only exists from SourceInitialized on, not during construction.
-        SourceInitialized += (_, _) => WindowShield.MakeToolWindow(new WindowInteropHelper(this).Handle, hide: true);
+        SourceInitialized += (_, _) => WindowShield.MakeToolWindow(new WindowInteropHelper(this).Handle, exclude: true);
     }
 
     void OnDrag(object sender, MouseButtonEventArgs e)
@@ -120,8 +120,8 @@ public partial class MainPanel : Window
 
     void OnStartStop(object sender, RoutedEventArgs e)
     {
-        // Any state but Idle stops, a paused session included.
-        if (_session.State == PanelState.Idle) _session.Start();
+        // Any state but Stopped stops, a paused session included.
+        if (_session.State == ListenState.Stopped) _session.Start();
         else _session.Stop();
     }
 

@@ -164,7 +164,7 @@ public partial class SettingsWindow : Window
 
     private void OnDeleteAll(object sender, RoutedEventArgs e)
     {
-        var confirm = new MessageWindow(Strings.Get("DeleteConfirmTitle"), Strings.Get("DeleteConfirmBody"), confirm: true);
+        var confirm = new MessageWindow(Strings.Get("DeleteConfirmTitle"), Strings.Get("DeleteConfirmBody"), canCancel: true);
         // Data is deleted only when the dialog returns true.
         if (confirm.ShowDialog() == true) App.Current.DeleteAllData();
     }

@@ -68,7 +68,8 @@ public sealed class SessionController : IDisposable
         // kept.
         if (token.Length == 0 || !AppSettings.IsAllowedBackend(settings.BackendUrl)) return;
 
-        var info = await AccountClient.GetAsync(Http, new Uri(settings.BackendUrl.TrimEnd('/') + "/"), token);
+        var info = await AccountClient.GetAsync(Http, new Uri(settings.BackendUrl.TrimEnd('/') + "/"), token,
+            CancellationToken.None);
         // A failed read keeps the last known balance. Null is stored only when there was none yet.
         if (info is null && Account is not null) return;
 
@@ -216,17 +217,17 @@ public sealed class SessionController : IDisposable
         _connections[speaker] = state;
 
         // A plan limit or an unauthorized reply from either speaker ends the whole call.
-        if (state == ConnectionState.PlanLimit)
+        if (state == ConnectionState.PlanEnded)
         {
             App.Current.Toast(ErrorText.For("plan_limit"));
             Stop();
         }
-        else if (state == ConnectionState.Unauthorized)
+        else if (state == ConnectionState.Rejected)
         {
             App.Current.Toast(ErrorText.For("unauthorized"));
             Stop();
         }
-        else if (state == ConnectionState.Offline && State == ListenState.Listening)
+        else if (state == ConnectionState.Reconnecting && State == ListenState.Listening)
         {
             // Drop to the Offline look while Listening, so the UI says what is actually true.
             SetState(ListenState.Offline);
