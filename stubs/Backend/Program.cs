@@ -141,7 +141,7 @@ static async Task Close(WebSocket socket, int code)
     {
         await socket.CloseAsync((WebSocketCloseStatus)code, null, CancellationToken.None);
     }
-    catch (WebSocketException) { }
+    catch (Exception ex) when (ex is WebSocketException or IOException) { }
 }
 
 /// <summary>The account's balance: milliseconds of audio, and answers when the plan counts them.</summary>
