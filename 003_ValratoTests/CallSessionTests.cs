@@ -77,10 +77,23 @@ public class CallSessionTests
         await call.Session.AskAsync("  When does support run?  ");
         await call.Session.SummarizeAsync();
 
-        Assert.Equal([1L, 2L], call.Completed);
-        Assert.Equal("Support runs on weekdays.", call.Answer(1));
-        Assert.Equal("Caller: We spoke about the budget.", call.Answer(2));
+        var ids = call.Completed.ToArray();
+        Assert.Equal(2, ids.Length);
+        Assert.Equal("Support runs on weekdays.", call.Answer(ids[0]));
+        Assert.Equal("Caller: We spoke about the budget.", call.Answer(ids[1]));
         Assert.Equal([AnswerSource.Typed, AnswerSource.Summary], call.Deltas.Select(d => d.Source).Distinct());
+    }
+
+    [Fact]
+    public async Task A_new_calls_answers_never_reuse_an_earlier_calls_ids()
+    {
+        var backend = await StandIn.StartAsync();
+        await using var first = new Call(backend, autoAnswer: false);
+        await first.Session.AskAsync("When does support run?");
+        await using var second = new Call(backend, autoAnswer: false);
+        await second.Session.AskAsync("When does support run?");
+
+        Assert.True(Assert.Single(second.Completed) > Assert.Single(first.Completed));
     }
 
     [Fact]

@@ -70,7 +70,8 @@ public sealed class CallSession : IAsyncDisposable
     /// </summary>
     private int? _sttMs;
 
-    private long _nextAnswerId;
+    /// <summary>Shared by every session of one run, so a new call's answers never reuse an id.</summary>
+    private static long _nextAnswerId;
 
     /// <summary>While true, audio and transcription results are dropped.</summary>
     private volatile bool _paused;
@@ -384,8 +385,8 @@ public sealed class CallSession : IAsyncDisposable
                 _queued = null;
         }
 
-        // Ids start at 1 and strictly increase, so a delta never shares an id with an earlier
-        // answer's text.
+        // Ids strictly increase across every session of one run, so a delta never shares an id
+        // with an earlier answer's text, not even one of a previous call.
         var id = Interlocked.Increment(ref _nextAnswerId);
         var started = _clock.GetUtcNow();
 
