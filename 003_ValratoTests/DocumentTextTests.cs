@@ -54,13 +54,13 @@ public class DocumentTextTests
     public void Reads_word_paragraphs_tabs_and_headers()
     {
         var docx = Zip(
-            ("word/document.xml", $"<w:document {W}><w:body><w:p><w:r><w:t>First</w:t></w:r><w:r><w:tab/><w:t>part</w:t></w:r></w:p><w:p><w:r><w:t>Second</w:t></w:r></w:p></w:body></w:document>"),
+            ("word/document.xml", $"<w:document {W}><w:body><w:p><w:r><w:t>First</w:t></w:r><w:r><w:tab/><w:t>part</w:t></w:r></w:p><w:p><w:r><w:t>Second</w:t><w:br/><w:t>line</w:t><w:tab/><w:t>end</w:t></w:r></w:p></w:body></w:document>"),
             ("word/header1.xml", $"<w:hdr {W}><w:p><w:r><w:t>Header</w:t></w:r></w:p></w:hdr>"),
             ("word/styles.xml", $"<w:styles {W}><w:t>not text</w:t></w:styles>"));
 
         var text = DocumentText.Read(Save(".docx", docx));
 
-        Assert.Contains("First part\nSecond", text);
+        Assert.Contains("First part\nSecond\nline end", text);
         Assert.Contains("Header", text);
         Assert.DoesNotContain("not text", text);
     }
@@ -101,6 +101,11 @@ public class DocumentTextTests
         Assert.Equal("unsupported", Reason(Save(".exe", "MZ")));
         Assert.Equal("empty", Reason(Save(".txt", " \r\n\t ")));
         Assert.Equal("scanned", Reason(Save(".pdf", Pdf(null))));
+        // An empty password does not match this /U entry, so the file needs a password.
+        Assert.Equal("protected", Reason(Save(".pdf", "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n"
+            + "2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >> endobj\n"
+            + $"4 0 obj << /Filter /Standard /V 1 /R 2 /O <{new string('1', 64)}> /U <{new string('2', 64)}> /P -4 >> endobj\n"
+            + $"trailer << /Root 1 0 R /Size 5 /Encrypt 4 0 R /ID [<{new string('3', 32)}> <{new string('3', 32)}>] >>\n%%EOF\n")));
         Assert.Equal("unreadable", Reason(Save(".docx", "this is no zip")));
         Assert.Equal("unreadable", Reason(Path.Combine(Path.GetTempPath(), "missing-file.txt")));
     }

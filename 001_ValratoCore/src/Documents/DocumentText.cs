@@ -58,9 +58,9 @@ public static partial class DocumentText
         {
             throw new DocumentReadException("unreadable");
         }
-        catch (Exception e) when (e.GetType().Name.Contains("Password", StringComparison.Ordinal))
+        catch (Exception e) when (e.GetType().Name.Contains("Encrypted", StringComparison.Ordinal))
         {
-            // PdfPig's PdfDocumentEncryptedException — no public type to catch.
+            // PdfPig's PdfDocumentEncryptedException: the file needs a password.
             throw new DocumentReadException("protected");
         }
         catch (Exception)
@@ -156,19 +156,25 @@ public static partial class DocumentText
         // A DOCTYPE makes the reader throw, which Read(path) reports as "unreadable".
         using var reader = XmlReader.Create(
             xml, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
-        while (reader.Read())
+        // Set when the reader already stands on a node that is still to be handled.
+        bool pending = false;
+        while (pending || reader.Read())
         {
+            pending = false;
             // An empty <t/> carries no text and is left to the switch, which ignores it.
             if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "t"
                 && !reader.IsEmptyElement)
             {
                 // One pull reads a run's whole inner text and leaves the
-                // reader on the node after the run's end tag, so a paragraph
-                // close right there is handled here.
+                // reader on the node after the text's end tag, so a paragraph
+                // close right there is handled here, and any other node, such
+                // as a <w:br/> in the same run, on the next pass.
                 text.Append(reader.ReadElementContentAsString());
                 if (reader.NodeType == XmlNodeType.EndElement
                     && reader.LocalName == paragraph)
                     text.AppendLine();
+                else
+                    pending = true;
                 continue;
             }
             switch (reader.NodeType)

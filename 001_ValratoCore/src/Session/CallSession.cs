@@ -373,8 +373,9 @@ public sealed class CallSession : IAsyncDisposable
     {
         var cts = new CancellationTokenSource();
         // The previous run's stream throws OperationCanceledException and logs itself as
-        // "superseded".
-        Interlocked.Exchange(ref _answerCts, cts)?.Cancel();
+        // "superseded". A run that already ended has disposed its source and needs no cancel.
+        try { Interlocked.Exchange(ref _answerCts, cts)?.Cancel(); }
+        catch (ObjectDisposedException) { }
 
         // A forced answer also drops whatever was queued behind the one it is
         // about to preempt — otherwise the queued one fires the instant this one
@@ -479,8 +480,10 @@ public sealed class CallSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // This only cancels the answer in flight; it does not wait for it to finish.
-        Volatile.Read(ref _answerCts)?.Cancel();
+        // This only cancels the answer in flight; it does not wait for it to finish. One that
+        // ends meanwhile has disposed its source and needs no cancel.
+        try { Volatile.Read(ref _answerCts)?.Cancel(); }
+        catch (ObjectDisposedException) { }
         await _caller.DisposeAsync();
         await _me.DisposeAsync();
     }
