@@ -138,9 +138,9 @@ public partial class MeetingWindow : Window
         };
         if (dialog.ShowDialog(this) != true) return;
 
-        // Ticks are captured before FillDocuments rebuilds the rows. Each added file is then
-        // ticked as well.
-        var ticked = TickedIds();
+        // Collects the added files, which are ticked on top of the boxes as they stand once
+        // every file is read, so ticks changed meanwhile are kept.
+        var ticked = new HashSet<string>();
         // Disabled across the awaits so a second pick cannot start while files are still being
         // read.
         AddButton.IsEnabled = false;
@@ -182,6 +182,7 @@ public partial class MeetingWindow : Window
         AddButton.IsEnabled = true;
         // Saved once after all files, even if every read failed.
         _library.Save();
+        ticked.UnionWith(TickedIds());
         FillDocuments(ticked);
     }
 
@@ -194,6 +195,7 @@ public partial class MeetingWindow : Window
         // no longer exists.
         _library.RemoveDocument(id);
         _library.Save();
+        ticked.UnionWith(TickedIds());
         FillDocuments(ticked);
     }
 

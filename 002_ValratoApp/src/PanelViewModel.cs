@@ -133,12 +133,12 @@ public sealed class PanelViewModel : Bindable
         Latest.Text += text;
     }
 
-    // Pinned first, then newest first; an unpinned card goes right after the pinned run.
+    // Pinned first, then newest (highest id) first within each group.
     private void Insert(AnswerCard card)
     {
-        // Pinned cards go to the very top. For example, with [pinned, pinned, unpinned], an
-        // unpinned card lands at index 2.
-        var index = card.Pinned ? 0 : History.TakeWhile(c => c.Pinned).Count();
+        // Skips the cards that go before this one. For example, with [pinned 5, pinned 2,
+        // unpinned 4], an unpinned card 3 lands at index 3 and a pinned card 4 at index 1.
+        var index = History.TakeWhile(c => c.Pinned != card.Pinned ? c.Pinned : c.Id > card.Id).Count();
         History.Insert(index, card);
     }
 

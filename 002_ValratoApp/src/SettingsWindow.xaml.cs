@@ -45,7 +45,11 @@ public partial class SettingsWindow : Window
         Closed += (_, _) =>
         {
             Strings.Changed -= OnStringsChanged;
-            if (!_saved) Strings.SetLanguage(_originalLanguage);        // revert a live preview
+            if (!_saved)                                                // revert a live preview
+            {
+                Strings.SetLanguage(_originalLanguage);
+                _panel.Opacity = _originalOpacity;
+            }
         };
     }
 
@@ -120,7 +124,8 @@ public partial class SettingsWindow : Window
     /// </summary>
     private void OnOpacity(object sender, RoutedPropertyChangedEventArgs<double> e) => _panel.Opacity = e.NewValue;
 
-    // Cancel undoes the previewed opacity; closing without saving reverts the previewed UI language.
+    // Cancel undoes the previewed opacity at once; any close without saving reverts it and the
+    // previewed UI language.
     private void OnCancel(object sender, RoutedEventArgs e)
     {
         _panel.Opacity = _originalOpacity;
