@@ -195,7 +195,6 @@ public partial class MeetingWindow : Window
         // no longer exists.
         _library.RemoveDocument(id);
         _library.Save();
-        ticked.UnionWith(TickedIds());
         FillDocuments(ticked);
     }
 
