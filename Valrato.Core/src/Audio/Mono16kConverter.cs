@@ -69,10 +69,10 @@ public sealed class Mono16kConverter
                 _phase -= _ratio;
                 // Outputs after the first in such a run have no new input, so they repeat the last
                 // mono sample.
-                var low_pass = _count > 0 ? (float)(_sum / _count) : _last;
+                var lowPass = _count > 0 ? (float)(_sum / _count) : _last;
                 _sum = 0;
                 _count = 0;
-                Write(low_pass, onChunk);
+                Write(lowPass, onChunk);
             }
         }
     }
