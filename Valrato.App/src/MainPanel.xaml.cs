@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -28,8 +27,8 @@ public partial class MainPanel : Window
         DataContext = _view;
         Opacity = App.Current.Settings.Opacity;
         var work = SystemParameters.WorkArea;
-        // Twice EdgeGap, so with Top at EdgeGap the panel leaves 12 both above and below.
-        Height = work.Height - 24;
+        // With Top at EdgeGap the panel leaves 12 both above and below.
+        Height = work.Height - 2 * EdgeGap;
         Top = work.Top + EdgeGap;
         // Width is still the XAML's 380 here, so the panel starts 12 in from the work area's right
         // edge.

@@ -117,7 +117,7 @@ public partial class MeetingWindow : Window
         var chars = chosen.Sum(r => r.Chars);
         // The cap counts characters across all ticked documents combined. Over it, both save
         // buttons are disabled.
-        var tooLarge = chars > 600000;
+        var tooLarge = chars > Core.Documents.DocumentText.MaxMeetingChars;
 
         DocumentStatus.Text = tooLarge
             ? Strings.Get("DocumentsTooLarge")

@@ -1,18 +1,19 @@
 using System.Windows;
 using System.Windows.Controls;
+using Valrato.Core;
 using Valrato.Core.Localization;
 using Valrato.Platform;
 
 namespace Valrato.App;
 
 /// <summary>First run: which language, the consent, and the access code. Closing it
-/// without continuing leaves <see cref="Settings.ConsentAccepted"/> false.</summary>
+/// without continuing leaves <see cref="Services.AppSettings.ConsentAccepted"/> false.</summary>
 public partial class OnboardingWindow : Window
 {
     public OnboardingWindow()
     {
         InitializeComponent();
-        Tagline.Text = "Your AI CallMate";
+        Tagline.Text = Brand.Tagline;
         LanguagePicker.ItemsSource = Strings.Languages;
         LanguagePicker.SelectedItem = Strings.Current;
         // With a stored code, nothing new has to be typed.

@@ -38,11 +38,11 @@ public sealed class PanelViewModel : Bindable
         Strings.Changed += OnLanguageChanged;
         _clock = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
             (_, _) => { Raise(nameof(Status)); Raise(nameof(PlanLine)); },
-            System.Windows.Threading.Dispatcher.CurrentDispatcher);
+            Dispatcher.CurrentDispatcher);
     }
 
-    public string Title => "Valrato";
-    public string Tagline => "Your AI CallMate";
+    public string Title => Brand.Name;
+    public string Tagline => Brand.Tagline;
 
     public AnswerCard? Latest
     {

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Threading;
+using Valrato.Core;
 using Valrato.Platform;
 
 namespace Valrato.App;
@@ -11,7 +12,7 @@ public partial class ToastWindow : Window
     public ToastWindow(string message)
     {
         InitializeComponent();
-        Heading.Text = "Valrato";
+        Heading.Text = Brand.Name;
         Body.Text = message;
         // The window handle exists only from SourceInitialized onward.
         SourceInitialized += (_, _) => WindowShield.MakeToolWindow(new System.Windows.Interop.WindowInteropHelper(this).Handle, exclude: true);

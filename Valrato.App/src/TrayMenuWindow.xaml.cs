@@ -1,5 +1,6 @@
 using System.Windows;
 using Valrato.App.Services;
+using Valrato.Core;
 using Valrato.Core.Localization;
 
 namespace Valrato.App;
@@ -13,8 +14,8 @@ public partial class TrayMenuWindow : Window
     {
         InitializeComponent();
         _session = session;
-        Heading.Text = "Valrato";
-        Tagline.Text = "Your AI CallMate";
+        Heading.Text = Brand.Name;
+        Tagline.Text = Brand.Tagline;
         StartButton.Content = Strings.Get(session.State == ListenState.Stopped ? "TrayStartListening" : "TrayStopListening");
         PauseButton.Content = Strings.Get(session.State == ListenState.Paused ? "Resume" : "Pause");
         // Pause has no meaning while stopped.

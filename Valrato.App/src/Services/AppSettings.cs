@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Valrato.Core;
 
 namespace Valrato.App.Services;
 
@@ -11,7 +12,7 @@ public sealed class AppSettings
     private const int CurrentVersion = 2;       // new default answer length
 
     private static readonly string Root = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valrato");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Brand.Name);
     private static readonly string FilePath = Path.Combine(Root, "settings.json");
 
     public static string DataDirectory => Root;

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json.Serialization;
 
 namespace Valrato.Core.Net;
 
@@ -11,13 +12,13 @@ namespace Valrato.Core.Net;
 /// <param name="ExpiresAt">The access cut-off, or null.</param>
 /// <param name="AnswersLeft">Answers left, or null.</param>
 public sealed record AccountInfo(
-    [property: System.Text.Json.Serialization.JsonPropertyName("name")] string Name,
-    [property: System.Text.Json.Serialization.JsonPropertyName("whatsapp")] string Whatsapp,
-    [property: System.Text.Json.Serialization.JsonPropertyName("metered")] bool Metered,
-    [property: System.Text.Json.Serialization.JsonPropertyName("plan")] string Plan,
-    [property: System.Text.Json.Serialization.JsonPropertyName("secondsLeft")] long SecondsLeft,
-    [property: System.Text.Json.Serialization.JsonPropertyName("expiresAt")] DateTimeOffset? ExpiresAt,
-    [property: System.Text.Json.Serialization.JsonPropertyName("answersLeft")] int? AnswersLeft)
+    [property: JsonPropertyName("name")] string Name,
+    [property: JsonPropertyName("whatsapp")] string Whatsapp,
+    [property: JsonPropertyName("metered")] bool Metered,
+    [property: JsonPropertyName("plan")] string Plan,
+    [property: JsonPropertyName("secondsLeft")] long SecondsLeft,
+    [property: JsonPropertyName("expiresAt")] DateTimeOffset? ExpiresAt,
+    [property: JsonPropertyName("answersLeft")] int? AnswersLeft)
 {
     /// <summary>True when the account runs on time and the bank is empty.</summary>
     public bool OutOfTime => Metered && SecondsLeft <= 0;
@@ -31,8 +32,8 @@ public sealed record AccountInfo(
     /// </summary>
     public static string RechargeLink(string whatsapp, string account)
     {
-        // A blank number falls back to a fixed default so the link always has a chat target.
-        var number = string.IsNullOrWhiteSpace(whatsapp) ? "910000000000" : whatsapp;
+        // A blank number falls back to the brand's number so the link always has a chat target.
+        var number = string.IsNullOrWhiteSpace(whatsapp) ? Brand.WhatsApp : whatsapp;
         var text = string.IsNullOrWhiteSpace(account)
             ? "Hi, I'd like to recharge Valrato."
             : $"Hi, I'd like to recharge Valrato. Account: {account}";

@@ -39,8 +39,8 @@ public sealed class CallSession : IAsyncDisposable
     /// <summary>
     /// Both feeds are gated for silence before they go to transcription.
     /// </summary>
-    private readonly SilenceGate _callerSilence = new(threshold: 0.005, preRollChunks: 3, hangoverChunks: 12);
-    private readonly SilenceGate _meSilence = new(threshold: 0.005, preRollChunks: 3, hangoverChunks: 12);
+    private readonly SilenceGate _callerSilence = new(threshold: SilenceGate.DefaultThreshold, preRollChunks: 3, hangoverChunks: 12);
+    private readonly SilenceGate _meSilence = new(threshold: SilenceGate.DefaultThreshold, preRollChunks: 3, hangoverChunks: 12);
     private readonly EchoGate _echo;
 
     private readonly UtteranceAssembler _callerUtterance = new();
@@ -456,7 +456,7 @@ public sealed class CallSession : IAsyncDisposable
 
         // End-to-end is the sum of transcription, detection and first text, e.g. 450 + 20 + 800 =
         // 1270. It is null when nothing was shown or there was no speech end.
-        _latency.Write(new LatencySample(answered, source.ToString(), route.ToString(), CaptureMs: 100,
+        _latency.Write(new LatencySample(answered, source.ToString(), route.ToString(), CaptureMs: Mono16kConverter.ChunkMilliseconds,
             SttMs: sttMs, DetectionMs: detectionMs, FirstTextMs: firstText, ServerFirstTextMs: serverFirst,
             TotalMs: Milliseconds(answered - started),
             EndToEndMs: detectionMs is { } detected && firstText is { } first ? (sttMs ?? 0) + detected + first : null,
