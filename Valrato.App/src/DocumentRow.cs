@@ -1,4 +1,3 @@
-using System;
 using Valrato.App.Services;
 using Valrato.Core.Localization;
 

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Valrato.App.Services;
 
 /// A locally stored document the user keeps as context.

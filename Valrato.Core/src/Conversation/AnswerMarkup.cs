@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace Valrato.Core.Conversation;
 
 /// <summary>A piece of an answer that models write as a block: they fence code with
@@ -21,8 +23,8 @@ public static class AnswerMarkup
     public static IReadOnlyList<AnswerBlock> Blocks(string text)
     {
         var blocks = new List<AnswerBlock>();
-        var prose = new System.Text.StringBuilder();
-        var code = new System.Text.StringBuilder();
+        var prose = new StringBuilder();
+        var code = new StringBuilder();
         string? language = null;
         // Only CRLF is normalised; a lone CR stays inside the line.
         foreach (string line in text.Replace("\r\n", "\n").Split('\n'))
@@ -56,7 +58,7 @@ public static class AnswerMarkup
         return blocks;
     }
 
-    private static void Flush(List<AnswerBlock> blocks, System.Text.StringBuilder buffer,
+    private static void Flush(List<AnswerBlock> blocks, StringBuilder buffer,
                               bool isCode, string language)
     {
         // Code keeps its leading blank lines and indentation and loses only trailing newlines;
@@ -74,7 +76,7 @@ public static class AnswerMarkup
     public static IReadOnlyList<AnswerSpan> Spans(string prose)
     {
         var spans = new List<AnswerSpan>();
-        var plain = new System.Text.StringBuilder();
+        var plain = new StringBuilder();
         int i = 0;
         while (i < prose.Length)
         {
@@ -115,7 +117,7 @@ public static class AnswerMarkup
         return spans;
     }
 
-    private static void FlushPlain(List<AnswerSpan> spans, System.Text.StringBuilder plain)
+    private static void FlushPlain(List<AnswerSpan> spans, StringBuilder plain)
     {
         if (plain.Length == 0) return;
         spans.Add(new AnswerSpan(plain.ToString()));

@@ -1,5 +1,3 @@
-using Valrato.Core;
-
 namespace Valrato.Core.Conversation;
 
 public sealed class CallerTurn

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using UglyToad.PdfPig;
@@ -76,7 +77,7 @@ public static partial class DocumentText
 
     /// Reads an already opened stream, such as a zip entry, without a temp
     /// file; the extension picks the format.
-    public static string Read(System.IO.Stream stream, string extension)
+    public static string Read(Stream stream, string extension)
     {
         // The extension is expected lower-case with its dot; ".PDF" here would fall through to the
         // plain-text branch.
@@ -90,7 +91,7 @@ public static partial class DocumentText
             ".html" or ".htm" => StripHtml(new StreamReader(stream).ReadToEnd()),
             // .txt .md .csv .json .xml .log and anything else IsSupported
             // lets through: the file is its own text.
-            _ => new StreamReader(stream, System.Text.Encoding.UTF8, true).ReadToEnd(),
+            _ => new StreamReader(stream, Encoding.UTF8, true).ReadToEnd(),
         };
         return text;
     }
@@ -101,7 +102,7 @@ public static partial class DocumentText
     private static string ReadPdf(Stream stream)
     {
         using PdfDocument pdf = PdfDocument.Open(stream);
-        var text = new System.Text.StringBuilder();
+        var text = new StringBuilder();
         foreach (UglyToad.PdfPig.Content.Page page in pdf.GetPages())
         {
             // ReadPdf's emptiness check strips exactly this marker shape, so the two must change
@@ -132,7 +133,7 @@ public static partial class DocumentText
                                      .Where(include).ToList();
         if (order != null) names.Sort(order);
 
-        var text = new System.Text.StringBuilder();
+        var text = new StringBuilder();
         foreach (string name in names)
         {
             // Slide numbers are what let an answer be cited to a slide.
@@ -151,7 +152,7 @@ public static partial class DocumentText
     /// a tab, and every part's end ends a line, so slide N+1's first word
     /// never glues onto slide N's last.
     private static void AppendXmlText(Stream xml, string paragraph,
-                                     System.Text.StringBuilder text)
+                                     StringBuilder text)
     {
         // A DOCTYPE makes the reader throw, which Read(path) reports as "unreadable".
         using var reader = XmlReader.Create(
@@ -207,7 +208,7 @@ public static partial class DocumentText
             using Stream xml = table.Open();
             using var reader = XmlReader.Create(
                 xml, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
-            var item = new System.Text.StringBuilder();
+            var item = new StringBuilder();
             while (reader.Read())
             {
                 switch (reader.NodeType)
@@ -240,7 +241,7 @@ public static partial class DocumentText
             }
         }
 
-        var text = new System.Text.StringBuilder();
+        var text = new StringBuilder();
         // Worksheet order is numeric, not by name.
         List<string> sheets = [.. archive.Entries.Select(e => e.FullName)
                                   .Where(n => SheetName().IsMatch(n))];

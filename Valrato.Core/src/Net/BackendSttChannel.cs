@@ -60,7 +60,7 @@ public sealed partial class BackendSttChannel : ISttChannel, IAsyncDisposable
             await foreach (var chunk in _audio.Reader.ReadAllAsync(cancellationToken))
                 await socket.SendAsync(chunk, WebSocketMessageType.Binary, true, cancellationToken);
         }
-        catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or System.IO.IOException) { }
+        catch (Exception ex) when (ex is OperationCanceledException or WebSocketException or IOException) { }
     }
 
     private async Task ReceiveLoopAsync(ClientWebSocket socket, CancellationToken cancellationToken)
@@ -68,7 +68,7 @@ public sealed partial class BackendSttChannel : ISttChannel, IAsyncDisposable
         // A message longer than 16 KB arrives in several reads and is gathered in message until
         // EndOfMessage.
         var buffer = new byte[16 * 1024];
-        using var message = new System.IO.MemoryStream();
+        using var message = new MemoryStream();
         while (socket.State == WebSocketState.Open)
         {
             var received = await socket.ReceiveAsync(buffer, cancellationToken);

@@ -1,6 +1,3 @@
-using System.Threading.Channels;
-using Valrato.Core.Audio;
-
 namespace Valrato.Core.Session;
 
 /// <summary>
